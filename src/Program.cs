@@ -258,7 +258,7 @@ namespace AIONLauncherUpdater
             if (string.IsNullOrWhiteSpace(name) || name.IndexOf('\\') >= 0 || name.IndexOf(':') >= 0) return false;
             if (Regex.IsMatch(name, "^motion/frame-[0-9]{3}\\.jpg$", RegexOptions.CultureInvariant)) return true;
             string[] allowed = {
-                LauncherName, "AION遠征-公益服登入器.exe.config", "LauncherUpdater.exe",
+                LauncherName, LauncherName + ".config", "LauncherUpdater.exe",
                 "fallen-tower-bg.jpg", "AION遠征-公益服.ico", "AION-亞洲服.ico",
                 "launcher-bg.png", "launcher.config.json", "notice.txt", "a11.mp3"
             };
