@@ -126,8 +126,7 @@ namespace AIONLauncherUpdater
 
         private static void ApplyPackage(string package, string install)
         {
-            string parent = Path.GetDirectoryName(package);
-            string stage = Path.Combine(parent, "unpacked");
+            string stage = Path.Combine(Path.GetDirectoryName(package), "unpacked");
             Directory.CreateDirectory(stage);
             var extracted = ExtractAllowed(package, stage);
 
