@@ -66,8 +66,8 @@ namespace AIONLauncherUpdater
                 string log = Path.Combine(Path.GetTempPath(), "AION-Expedition-Launcher-update-error.log");
                 // Logging failures are swallowed so they cannot hide the original error.
                 try { File.AppendAllText(log, DateTime.Now.ToString("s") + " " + ex + Environment.NewLine, Encoding.UTF8); } catch { }
-                // After a failure, the launcher is still started again unless no-restart was given
-                // and the install path was parsed.
+                // After a failure, the launcher is still started again, unless no-restart was given
+                // or the install path was never read.
                 if (!noRestart && !string.IsNullOrEmpty(install))
                 {
                     try { StartLauncher(install); } catch { }
